@@ -53,12 +53,14 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
             + string.Concat(settings.Select(s => $"<add key=\"{s.Key}\" value=\"{s.Value}\" />")) + "</appSettings></configuration>");
     }
 
-    void InstallServed(string app, int port) => Install(app, ("ProgramName", "App"), ("LogsPath", dir), ("ProjectName", "Proj"),
-        ("ReleaseUrl", $"http://127.0.0.1:{port}/owner/Proj/zip/refs/heads/main"));
+    void Install(string app, string releaseUrl) =>
+        Install(app, ("ProgramName", "App"), ("LogsPath", dir), ("ProjectName", "Proj"), ("ReleaseUrl", releaseUrl));
 
-    /// <summary>Serves a release holding the given App.exe through stubs/release-server.</summary>
-    Process Serve(string app, int port)
+    /// <summary>Serves a release holding the given App.exe through stubs/release-server and installs the program against it.</summary>
+    Process Serve(string app, string installed)
     {
+        int port = FreePort();
+        Install(installed, $"http://127.0.0.1:{port}/owner/Proj/zip/refs/heads/main");
         string release = Folder();
         File.Copy(app, Path.Combine(release, "App.exe"));
         File.WriteAllText(Path.Combine(release, "App.exe.config"), "released");
@@ -87,9 +89,7 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
     [Fact]
     public void Update_KillsProgramCopiesFilesAndStartsNewVersion()
     {
-        int port = FreePort();
-        using var server = Serve(builds.App2, port);
-        InstallServed(builds.App1, port);
+        using var server = Serve(builds.App2, builds.App1);
         string sleeper = Folder();
         File.Copy("/bin/sleep", Path.Combine(sleeper, "App"));
         using var running = Process.Start(Path.Combine(sleeper, "App"), "60");
@@ -113,9 +113,7 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
     [Fact]
     public void SameVersion_CopiesAndStartsNothing()
     {
-        int port = FreePort();
-        using var server = Serve(builds.App1, port);
-        InstallServed(builds.App1, port);
+        using var server = Serve(builds.App1, builds.App1);
 
         Run();
         server.Kill();
@@ -149,7 +147,7 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
     {
         string notZip = Path.Combine(Folder(), "main");
         File.WriteAllText(notZip, "no zip");
-        Install(builds.App1, ("ProgramName", "App"), ("LogsPath", dir), ("ProjectName", "Proj"), ("ReleaseUrl", new Uri(notZip).AbsoluteUri));
+        Install(builds.App1, new Uri(notZip).AbsoluteUri);
 
         Run();
 
