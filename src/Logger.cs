@@ -36,13 +36,13 @@ namespace ProgramUpdater
 
             string LogsPathInfo = AppConfig.LogsPath + @"\Logs\Updater-Log_" + DateTime.Today.ToString("dd-MM-yyyy") + ".log";
 
-            if (!Directory.Exists(AppConfig.LogsPath + @"\Logs"))
-            {
-                Directory.CreateDirectory(AppConfig.LogsPath + @"\Logs");
-            }
-
             try
             {
+                if (!Directory.Exists(AppConfig.LogsPath + @"\Logs"))
+                {
+                    Directory.CreateDirectory(AppConfig.LogsPath + @"\Logs");
+                }
+
                 if (param == "Error")
                 {
                     string LogsPathError = AppConfig.LogsPath + @"\Logs\Updater-Erorr-Log_" + DateTime.Today.ToString("dd-MM-yyyy") + ".log";

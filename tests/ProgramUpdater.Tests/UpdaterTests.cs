@@ -74,12 +74,13 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
         }
     }
 
-    void Run()
+    int Run()
     {
         var start = new ProcessStartInfo("mono", "ProgramUpdater.exe") { WorkingDirectory = dir };
         start.Environment["MONO_IOMAP"] = "all";
         using var updater = Process.Start(start)!;
         Assert.True(updater.WaitForExit(60000));
+        return updater.ExitCode;
     }
 
     string Log(string name) => string.Concat(Directory.GetFiles(Path.Combine(dir, "Logs"), name + "_*.log").Select(File.ReadAllText));
@@ -140,6 +141,15 @@ public class UpdaterTests(Builds builds) : IClassFixture<Builds>
         Assert.Contains("Ошибка при скачивании архива", Log("Updater-Erorr-Log"));
         Assert.True(Directory.Exists(Installed("update")));
         Assert.False(File.Exists(Installed(Path.Combine("update", "stale.txt"))));
+    }
+
+    [Fact]
+    public void UnwritableLogs_StopTheRunWithoutACrash()
+    {
+        Install(builds.App1, $"http://127.0.0.1:{FreePort()}/owner/Proj/zip/refs/heads/main");
+        File.WriteAllText(Installed("Logs"), "a file where the Logs folder goes");
+
+        Assert.Equal(0, Run());
     }
 
     [Fact]
