@@ -37,7 +37,7 @@ namespace ProgramUpdater
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProgramName")) { CreateParams("ProgramName", "NameOfProgram"); }
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("ReleaseUrl")) { CreateParams("ReleaseUrl", "https://codeload.github.com/FenneLix/ProjectName/zip/refs/heads/main"); }
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("LogsPath")) { CreateParams("LogsPath", Directory.GetCurrentDirectory().ToString()); }
-                if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProjectName")) { CreateParams("ProjectName", Directory.GetCurrentDirectory().ToString()); }
+                if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProjectName")) { CreateParams("ProjectName", Path.GetFileName(Directory.GetCurrentDirectory().ToString())); }
 
                 ProgramName = ConfigurationManager.AppSettings["ProgramName"];
                 ReleaseUrl = ConfigurationManager.AppSettings["ReleaseUrl"];
