@@ -130,6 +130,7 @@ namespace ProgramUpdater
                                     {
                                         Logger.Error("Ошибка при копировании файлов " + fileInfo.Name + "\n " + e.Message + "\n" + e.Source + "\n" + e.StackTrace);
                                         Console.WriteLine("Ошибка при копировании файлов " + fileInfo.Name + "\n " + e.Message + "\n" + e.Source + "\n" + e.StackTrace);
+                                        error = true;
                                     }
                                 }
                             }
@@ -151,6 +152,7 @@ namespace ProgramUpdater
                 {
                     Logger.Error("Ошибка при проверка текущей версии \n " + e.Message + "\n" + e.Source + "\n" + e.StackTrace);
                     Console.WriteLine("Ошибка при проверка текущей версии \n " + e.Message + "\n" + e.Source + "\n" + e.StackTrace);
+                    error = true;
                 }
             }
 
