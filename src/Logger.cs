@@ -13,7 +13,7 @@ namespace ProgramUpdater
         public static void Info(string LogText)
         {
             string logLevel = "[INFO]" + DateTime.Now.ToString(" HH:mm:ss - ");
-            Wright(logLevel + LogText, "Info");
+            Write(logLevel + LogText, "Info");
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace ProgramUpdater
         public static void Error(string LogText)
         {
             string logLevel = "[Error]" + DateTime.Now.ToString(" HH:mm:ss - ");
-            Wright(logLevel + LogText, "Error");
+            Write(logLevel + LogText, "Error");
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace ProgramUpdater
         /// </summary>
         /// <param name="LogText">Информация для записи</param>
         /// <param name="param"> типа лога info or error</param>
-        private static void Wright(string LogText, string param)
+        private static void Write(string LogText, string param)
         {
 
             string LogsPathInfo = AppConfig.LogsPath + @"\Logs\Updater-Log_" + DateTime.Today.ToString("dd-MM-yyyy") + ".log";
