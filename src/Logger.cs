@@ -30,8 +30,8 @@ namespace ProgramUpdater
         /// Запись в файл лога
         /// </summary>
         /// <param name="LogText">Информация для записи</param>
-        /// <param name="param"> типа лога info or error</param>
-        private static void Write(string LogText, string param)
+        /// <param name="logType"> типа лога info or error</param>
+        private static void Write(string LogText, string logType)
         {
 
             string LogsPathInfo = AppConfig.LogsPath + @"\Logs\Updater-Log_" + DateTime.Today.ToString("dd-MM-yyyy") + ".log";
@@ -43,7 +43,7 @@ namespace ProgramUpdater
                     Directory.CreateDirectory(AppConfig.LogsPath + @"\Logs");
                 }
 
-                if (param == "Error")
+                if (logType == "Error")
                 {
                     string LogsPathError = AppConfig.LogsPath + @"\Logs\Updater-Erorr-Log_" + DateTime.Today.ToString("dd-MM-yyyy") + ".log";
                     using (StreamWriter writer = new StreamWriter(LogsPathError, true, Encoding.Default))
