@@ -36,8 +36,8 @@ namespace ProgramUpdater
             {
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProgramName")) { CreateParams("ProgramName", "NameOfProgram"); }
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("ReleaseUrl")) { CreateParams("ReleaseUrl", "https://codeload.github.com/FenneLix/ProjectName/zip/refs/heads/main"); }
-                if (!ConfigurationManager.AppSettings.AllKeys.Contains("LogsPath")) { CreateParams("LogsPath", Directory.GetCurrentDirectory().ToString()); }
-                if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProjectName")) { CreateParams("ProjectName", Path.GetFileName(Directory.GetCurrentDirectory().ToString())); }
+                if (!ConfigurationManager.AppSettings.AllKeys.Contains("LogsPath")) { CreateParams("LogsPath", Directory.GetCurrentDirectory()); }
+                if (!ConfigurationManager.AppSettings.AllKeys.Contains("ProjectName")) { CreateParams("ProjectName", Path.GetFileName(Directory.GetCurrentDirectory())); }
 
                 ProgramName = ConfigurationManager.AppSettings["ProgramName"];
                 ReleaseUrl = ConfigurationManager.AppSettings["ReleaseUrl"];

@@ -22,15 +22,15 @@ namespace ProgramUpdater
                     Logger.Info("Запущена проверка обновлений");
                     Console.WriteLine("Запущена проверка обновлений");
 
-                    if (Directory.Exists(Directory.GetCurrentDirectory().ToString() + @"\update"))
+                    if (Directory.Exists(Directory.GetCurrentDirectory() + @"\update"))
                     {
                         Logger.Info("Удаляю старую временную папку");
                         Console.WriteLine("Удаляю старую временную папку");
-                        Directory.Delete(Directory.GetCurrentDirectory().ToString() + @"\update", true);
+                        Directory.Delete(Directory.GetCurrentDirectory() + @"\update", true);
                     }
                     Logger.Info("Создаю временную папку");
                     Console.WriteLine("Создаю временную папку");
-                    Directory.CreateDirectory(Directory.GetCurrentDirectory().ToString() + @"\update");
+                    Directory.CreateDirectory(Directory.GetCurrentDirectory() + @"\update");
 
                 }
                 catch (Exception e)
@@ -53,7 +53,7 @@ namespace ProgramUpdater
                     Console.WriteLine("Скачиваю архив с репозитория");
                     using (WebClient client = new WebClient())
                     {
-                        client.DownloadFile(new Uri(AppConfig.ReleaseUrl), Directory.GetCurrentDirectory().ToString() + @"\update\" + AppConfig.ProjectName + ".zip");
+                        client.DownloadFile(new Uri(AppConfig.ReleaseUrl), Directory.GetCurrentDirectory() + @"\update\" + AppConfig.ProjectName + ".zip");
                     }
                 }
                 catch (Exception e)
@@ -71,7 +71,7 @@ namespace ProgramUpdater
                 {
                     Logger.Info("Распаковываю архив");
                     Console.WriteLine("Распаковываю архив");
-                    ZipFile.ExtractToDirectory(Directory.GetCurrentDirectory().ToString() + @"\update\" + AppConfig.ProjectName + ".zip", Directory.GetCurrentDirectory().ToString() + @"\update\");
+                    ZipFile.ExtractToDirectory(Directory.GetCurrentDirectory() + @"\update\" + AppConfig.ProjectName + ".zip", Directory.GetCurrentDirectory() + @"\update\");
                 }
                 catch (Exception e)
                 {
@@ -89,8 +89,8 @@ namespace ProgramUpdater
                 {
                     Logger.Info("Проверка текущей версии ПО со скаченной в архиве ");
                     Console.WriteLine("Проверка текущей версии ПО со скаченной в архиве ");
-                    FileVersionInfo NewFileVersion = FileVersionInfo.GetVersionInfo(Directory.GetCurrentDirectory().ToString() + @"\update\" + AppConfig.ProjectName + @"-main\" + AppConfig.ProgramName + ".exe");
-                    FileVersionInfo OldFileVersion = FileVersionInfo.GetVersionInfo(Directory.GetCurrentDirectory().ToString() + @"\" + AppConfig.ProgramName + ".exe");
+                    FileVersionInfo NewFileVersion = FileVersionInfo.GetVersionInfo(Directory.GetCurrentDirectory() + @"\update\" + AppConfig.ProjectName + @"-main\" + AppConfig.ProgramName + ".exe");
+                    FileVersionInfo OldFileVersion = FileVersionInfo.GetVersionInfo(Directory.GetCurrentDirectory() + @"\" + AppConfig.ProgramName + ".exe");
 
                     Logger.Info("Продукт: Текущая версия сборки - " + OldFileVersion.ProductVersion + " / Версия сборки из архива - " + NewFileVersion.ProductVersion);
                     Logger.Info("Файл: Текущая версия сборки - " + OldFileVersion.FileVersion + " / Версия сборки из архива - " + NewFileVersion.FileVersion);
@@ -113,7 +113,7 @@ namespace ProgramUpdater
                         // копируем файлы
                         if (!error)
                         {
-                            string[] Files = Directory.GetFiles(Directory.GetCurrentDirectory().ToString() + @"\update\" + AppConfig.ProjectName + @"-main\");
+                            string[] Files = Directory.GetFiles(Directory.GetCurrentDirectory() + @"\update\" + AppConfig.ProjectName + @"-main\");
                             foreach (var file in Files)
                             {
                                 FileInfo fileInfo = new FileInfo(file);
@@ -122,7 +122,7 @@ namespace ProgramUpdater
                                 {
                                     try
                                     {
-                                        fileInfo.CopyTo(Directory.GetCurrentDirectory().ToString() + @"\" + fileInfo.Name, true);
+                                        fileInfo.CopyTo(Directory.GetCurrentDirectory() + @"\" + fileInfo.Name, true);
                                         Logger.Info("Перезаписываю файл: " + fileInfo.Name);
                                         Console.WriteLine("Перезаписываю файл: " + fileInfo.Name);
                                     }
@@ -136,7 +136,7 @@ namespace ProgramUpdater
                             }
 
                             // запускаем ПО
-                            Process.Start(Directory.GetCurrentDirectory().ToString() + @"\" + AppConfig.ProgramName + ".exe");
+                            Process.Start(Directory.GetCurrentDirectory() + @"\" + AppConfig.ProgramName + ".exe");
                         }
                         
                     }
@@ -161,7 +161,7 @@ namespace ProgramUpdater
             {
                 try
                 {
-                    Directory.Delete(Directory.GetCurrentDirectory().ToString() + @"\update", true);
+                    Directory.Delete(Directory.GetCurrentDirectory() + @"\update", true);
                 }
                 catch (Exception e)
                 {
